@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using System.Timers;
+
+namespace GalviNix.model
+{
+    /// <summary>
+    /// Base for settings read from the board; each read either completes with CallSettingRead or
+    /// times out after one second with ReadSuccessfully false.
+    /// </summary>
+    public abstract class BoardSetting 
+    {
+        public int Index { get; protected set; }
+        public bool Written { get; set; }
+
+        public event EventHandler<SettingReadEventArgs> SettingRead;
+
+        /// <summary>
+        /// Timeout timer to ensure some response from board after setting read - prevents, e.g. 
+        /// the GUI launch hanging if the copm port can't be read
+        /// </summary>
+        private Timer timeoutTimer = new Timer();
+
+
+        public BoardSetting()
+        {
+            timeoutTimer.Interval = 1000;
+            // Fires once only; a timeout reports failure a single time per ReadInitiated.
+            timeoutTimer.AutoReset = false;
+            timeoutTimer.Elapsed += (s, e) => 
+                { SettingRead?.Invoke(this, new SettingReadEventArgs(false)); };
+        }
+
+        public void ReadInitiated()
+        {
+            timeoutTimer.Start();
+        }
+
+        public void CallSettingRead()
+        {
+            // Stopping first prevents a late timeout reporting failure after a successful read,
+            // unless the timer has already elapsed.
+            timeoutTimer.Stop();
+            SettingRead?.Invoke(this, new SettingReadEventArgs(true));
+        }
+    }
+
+    public class SettingReadEventArgs : EventArgs
+    {
+        public bool ReadSuccessfully { get; private set; }
+
+        public SettingReadEventArgs(bool readSuccessfully)
+        {
+            ReadSuccessfully = readSuccessfully;
+        }
+    }
+}

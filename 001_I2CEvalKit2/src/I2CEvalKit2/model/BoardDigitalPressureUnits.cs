@@ -1,0 +1,22 @@
+using I2CEvalKit2.model;
+
+namespace I2CEvalKit2.model
+{
+    /// <summary>
+    /// Pressure unit stored on the board as a short holding the enum number.
+    /// </summary>
+    public class BoardDigitalPressureUnits : BoardIntSetting
+    {
+        public DigitalPressureUtility.Units Unit
+        {
+            get => (DigitalPressureUtility.Units)Value;
+            set => Value = (short)((int)value);
+        }
+        public BoardDigitalPressureUnits(short value, int index, string Name, bool ReadOnly) : base(value, index, Name, ReadOnly)
+        {
+            // An empty handler keeps raising SettingRead from failing when nothing else is
+            // subscribed.
+            SettingRead += delegate { };//due to being read only, setting will never be read!
+        }
+    }
+}
