@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace GalviNix.model
 {

@@ -1,5 +1,4 @@
 using LiveCharts;
-using LiveCharts.Defaults;
 using GalviNix.model;
 
 // !!IMPORTANT: If these are changed then the manual must instruct users how to update their boards with the original settings !!

@@ -6,7 +6,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Input;
-using GalviNix.model;
+using I2CEvalKit2.model;
 using LiveCharts.Geared;
 using LiveCharts.Configurations;
 

@@ -60,6 +60,7 @@ namespace I2CEvalKit2.model
                         float val = readfloat(readset.Index);
                         ((BoardFloatSetting)queue_setting).Value = val;
                     }
+                    queue_setting.CallSettingRead();
                 }
                 foreach (var setting in Settings.AllSettings) {
                     if (setting is BoardIntSetting) {
@@ -87,7 +88,7 @@ namespace I2CEvalKit2.model
                         if (!floatSetting.Written && I2C_Utility.I2C_Controllers != null) {
                             List<byte> buf = new List<byte>();
                             buf.Add((byte)floatSetting.Index);
-                            buf.AddRange(I2C_Utility.EncodeFloat(floatSetting.Value));
+                            buf.AddRange(I2C_Utility.EncodeFloat((float)floatSetting.Value));
                             try {
                                 lock (I2C_Utility.I2C_Controllers[Driver.I2C_Controller])
                                 {
@@ -389,6 +390,7 @@ namespace I2CEvalKit2.model
                                 float val = readfloat(readset.Index);
                                 ((BoardFloatSetting)queue_setting).Value = val;
                             }
+                            queue_setting.CallSettingRead();
                         }
                     }
                 }

@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MCP2221IO;
 using MCP2221IO.Usb;
+using Device = MCP2221IO.Device;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;

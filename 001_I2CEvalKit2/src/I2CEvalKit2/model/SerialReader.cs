@@ -6,7 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-namespace GalviNix.model
+namespace I2CEvalKit2.model
 {
     public class StreamValuesReceivedArgs : EventArgs
     {
@@ -26,15 +26,15 @@ namespace GalviNix.model
     /// Owns the serial port. It sends changed settings from a background loop, parses "#R" and "#S"
     /// lines, and updates Settings from read responses.
     /// </summary>
-    public class SerialReader
+    public class SerialReader : ConnectionHandler
     {
         SerialPort sp;
 
-        public event EventHandler<StreamValuesReceivedArgs> StreamValuesReceived;
+        public override event EventHandler<StreamValuesReceivedArgs>? StreamValuesReceived;
 
         // Connected board settings (in practice have to make a copy for a given plot in order
         // to recall the values the board had when the plot was taken)
-        public BoardSettings Settings { get; private set; }
+        public override BoardSettings Settings { get; internal set; }
 
         private ReceiveState state;
         // Temporary buffer to hold incoming serial characters
@@ -107,7 +107,7 @@ namespace GalviNix.model
             }).Start();
         }
 
-        public void Close()
+        public override void Close()
         {
             sp.Close();
         }
@@ -116,7 +116,7 @@ namespace GalviNix.model
         /// Blocks the caller. 31 reads at 50 ms each, plus the final 1200 ms wait for responses,
         /// take about 2.75 s.
         /// </summary>
-        public void ReadAll()
+        public override void ReadAll()
         {
             foreach (BoardSetting s in Settings.AllSettings)
             {
@@ -128,7 +128,7 @@ namespace GalviNix.model
             Thread.Sleep(1200);
         }
 
-        public void TriggerRead(BoardSetting setting)
+        public override void TriggerRead(BoardSetting setting)
         {
             String cmd = String.Format("#R{0}", setting.Index);
             lock (sp) { if (sp.IsOpen) { sp.WriteLine(cmd); } }

@@ -1,7 +1,7 @@
 using System.Windows.Controls;
-using GalviNix.viewmodel;
+using I2CEvalKit2.viewmodel;
 
-namespace GalviNix.view
+namespace I2CEvalKit2.view
 {
     /// <summary>
     /// Interaction logic for AdvancedControl.xaml
@@ -12,7 +12,7 @@ namespace GalviNix.view
         {
             // DataContext is set before InitializeComponent, so bindings resolve against this view
             // model.
-            DataContext = new AdvancedControlViewModel();
+            DataContext = VeiwModelAnchor.PumpVeiws[VeiwModelAnchor.getAdvancedControlViewModel()];
             InitializeComponent();
         }
     }

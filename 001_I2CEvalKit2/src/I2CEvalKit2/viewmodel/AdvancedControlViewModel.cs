@@ -18,9 +18,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using GalviNix.model;
+using I2CEvalKit2.model;
 
-namespace GalviNix.viewmodel
+namespace I2CEvalKit2.viewmodel
 {
     public class AdvancedControlViewModel : ObservableObject
     {
@@ -42,9 +42,21 @@ namespace GalviNix.viewmodel
 
 
 
-        private GalviNix.model.SerialReader Reader;
+        /// <summary>
+        /// The pump's slot in ReaderHandler.Pumps, -1 while not connected.
+        /// </summary>
+        private int comID = -1;
 
-        private GalviNix.model.JitterBuffer<model.StreamValuesReceivedArgs> Buffer;
+        private ConnectionHandler? Reader => comID < 0 ? null : ReaderHandler.Pumps[comID]?.connection;
+
+        public int ID { get; private set; }
+
+        private string tabName = "New Tab";
+        public string TabName
+        {
+            get { return tabName; }
+            set { tabName = value; RaisePropertyChangedEvent("TabName"); }
+        }
 
         public ICommand StartStopPump { get; private set; }
         public ICommand Connect { get; private set; }
@@ -55,6 +67,40 @@ namespace GalviNix.viewmodel
 
         public ICommand StartLogging { get; private set; }
         public ICommand StopAndSaveLoggedData { get; private set; }
+
+        public ICommand SaveSettingsFile { get; private set; }
+        public ICommand LoadSettingsFile { get; private set; }
+
+        /// <summary>
+        /// Every register of the connected board, for the editable settings list.
+        /// </summary>
+        public List<BoardSetting>? AllSettings => Reader?.Settings.AllSettings;
+
+        public DigitalPressureUtility.Units DigitalPressureUnit
+        {
+            get { return Reader?.Settings.PressureScaling.Unit ?? DigitalPressureUtility.Units.mBar; }
+            set { if (Reader != null) Reader.Settings.PressureScaling.Unit = value; RaisePropertyChangedEvent("DigitalPressureUnit"); }
+        }
+
+        public FlowUnitUtility.Units FlowUnit
+        {
+            get { return Reader?.Settings.FlowScaling.Unit ?? FlowUnitUtility.Units.mLmin; }
+            set { if (Reader != null) Reader.Settings.FlowScaling.Unit = value; RaisePropertyChangedEvent("FlowUnit"); }
+        }
+
+        /// <summary>
+        /// The LED colour as a hue from 0 to 360, fully saturated.
+        /// </summary>
+        public double LedHue
+        {
+            get { return Reader == null ? 0 : ColourTools.HfromRGB(ColourTools.RGBfromVRGB(Reader.Settings.IdLedColour.Value)); }
+            set
+            {
+                if (Reader != null)
+                    Reader.Settings.IdLedColour.Value = ColourTools.VRGBfromColor(ColourTools.RGBfromH((float)value));
+                RaisePropertyChangedEvent("LedHue");
+            }
+        }
 
         public string ManualUnits
         {
@@ -123,22 +169,22 @@ namespace GalviNix.viewmodel
                 else if (Reader.Settings.FirmwareType.BoardType == BoardTypeSetting.BoardTypes.singlePumpModule)
                 {
                     return new List<string>() {
-                        BoardPressureConfiguration.PressureUnits.mBar.ToString(),
+                        AnalogPressureUtility.PressureUnits.mBar.ToString(),
                     };
                 }
                 else 
-                    return Enum.GetNames(typeof(BoardPressureConfiguration.PressureUnits)).ToList();
+                    return Enum.GetNames(typeof(AnalogPressureUtility.PressureUnits)).ToList();
             }
         }
 
         public string PressureUnit
         {
-            get { return  Reader?.Settings.PressureConfiguration.PressureUnit.ToString() ?? BoardPressureConfiguration.PressureUnits.mBar.ToString(); }
+            get { return  Reader?.Settings.PressureConfiguration.PressureUnit.ToString() ?? AnalogPressureUtility.PressureUnits.mBar.ToString(); }
             set
             {
                 // Enum.Parse needs one of the PressureUnits names. The values offered come from
                 // AvailablePressureUnits.
-                BoardPressureConfiguration.PressureUnits pu =  (BoardPressureConfiguration.PressureUnits) Enum.Parse(typeof(BoardPressureConfiguration.PressureUnits), value);
+                AnalogPressureUtility.PressureUnits pu =  (AnalogPressureUtility.PressureUnits) Enum.Parse(typeof(AnalogPressureUtility.PressureUnits), value);
                 if (pu == Reader.Settings.PressureConfiguration.PressureUnit)
                     return;
                 Reader.Settings.PressureConfiguration.PressureUnit = pu;
@@ -350,7 +396,7 @@ namespace GalviNix.viewmodel
                 if (newVal == Reader.Settings.BangBangUpperThresh.Value)
                     return;
                 Reader.Settings.BangBangUpperThresh.Value = newVal;
-                RaisePropertyChangedEvent("BangBangUpperThresh");
+                RaisePropertyChangedEvent("BangBangUpperThreshold");
             }
         }
 
@@ -365,7 +411,7 @@ namespace GalviNix.viewmodel
                 if (newVal == Reader.Settings.BangBangLowerThresh.Value)
                     return;
                 Reader.Settings.BangBangLowerThresh.Value = newVal;
-                RaisePropertyChangedEvent("BangBangLowerThresh");
+                RaisePropertyChangedEvent("BangBangLowerThreshold");
             }
         }
 
@@ -445,9 +491,34 @@ namespace GalviNix.viewmodel
         }
 
         public ObservableCollection<StreamValuesReceivedArgs> LoggedPoints { get; set; }
-        private bool loggingEnabled = false;
+        public bool loggingEnabled = false;
+
+        /// <summary>
+        /// Set by logging all pumps at once: the log is then saved into SaveFolder without a dialog.
+        /// </summary>
+        public string SaveFolder { get; set; } = "";
+        public bool SaveFolderSelected { get; set; }
+
+        /// <summary>
+        /// Plot time in seconds for every pump at once, as PlotTimeSelection's Tag.
+        /// </summary>
+        public int PlotTimeSelectionBroadcast
+        {
+            set { plotSamples = (int)(value * 62.5); }
+        }
+
+        public bool PlotEnabledBroadcast
+        {
+            set { PlotEnabled = value; }
+        }
 
         private System.Timers.Timer timer = new System.Timers.Timer(1000);
+
+        public AdvancedControlViewModel(int id) : this()
+        {
+            ID = id;
+            timer.Start();
+        }
 
         public AdvancedControlViewModel()
         {
@@ -475,6 +546,8 @@ namespace GalviNix.viewmodel
             ZeroPressure = new DelegateCommand(zeroPressure);
             StartLogging = new DelegateCommand(startLogging);
             StopAndSaveLoggedData = new DelegateCommand(stopAndSaveLoggedValues);
+            SaveSettingsFile = new DelegateCommand(saveSettingsFile);
+            LoadSettingsFile = new DelegateCommand(loadSettingsFile);
 
             LoggedPoints = new ObservableCollection<StreamValuesReceivedArgs>();
 
@@ -483,22 +556,22 @@ namespace GalviNix.viewmodel
             // the view.
             timer.Elapsed += (s, e) =>
             {
-                var ports = SerialPort.GetPortNames();
+                var ports = ReaderHandler.GetPorts().Select(x => x.name).ToArray();
                 Application.Current.Dispatcher.Invoke(new Action(() => { ComPorts = ports; }), DispatcherPriority.Background);
                 
-                // Stream mode is written again every second while a board is connected. Reading
-                // the error code fires the SettingRead handler that connectToComPort attaches.
-                if (Reader != null)
+                // Stream mode is written again every second while a board is connected, with the
+                // connection's own mode (1 serial, 2 I2C). Reading the error code fires the
+                // SettingRead handler that connectToComPort attaches.
+                ConnectionHandler? reader = Reader;
+                if (reader != null)
                 {
-                    Reader.Settings.EnableStreamMode.Value = 1;   
+                    reader.Settings.EnableStreamMode.Value = reader.Settings.EnableStreamMode.DefaultValue;
+                    reader.TriggerRead(reader.Settings.ErrorCode);
                 }
-                
-                Reader?.TriggerRead(Reader.Settings.ErrorCode);
             };
-            timer.Start();
         }
 
-        private List<model.StreamValuesReceivedArgs> streamValsBuffer = new List<model.StreamValuesReceivedArgs>();
+        private List<StreamValuesReceivedArgs> streamValsBuffer = new List<StreamValuesReceivedArgs>();
 
         private void NewStreamVals(object sender, StreamValuesReceivedArgs e)
         {
@@ -565,17 +638,29 @@ namespace GalviNix.viewmodel
             if (SelectedComPort == null)
                 return;
            
-            // Any earlier reader is closed before the new one is created, so only one port is ever
-            // open.
-            Reader?.Close();
-            Reader = new SerialReader(SelectedComPort);
+            // Any earlier connection of this pump is closed before the new one is made, so it
+            // holds only one port.
+            if (comID >= 0)
+                ReaderHandler.Close_Connection(comID);
+            // Values from the reader first go into the connection's jitter buffer. Only the items
+            // it releases reach NewStreamVals, which updates the plots and the log.
+            int id = ReaderHandler.Request_Connection(ReaderHandler.GetConnectionFromName(SelectedComPort), NewStreamVals, stop_this, connectionClosed);
+            if (id < 0)
+            {
+                MessageBox.Show(id == -1 ? "This port is already connected!" : id == -3 ? "Access to the port was refused!" : "The connection failed!");
+                return;
+            }
+            comID = id;
+            TabName = SelectedComPort;
             Reader.ReadAll();
+            // I2C reads are only queued by ReadAll, so they are done here before the values are
+            // read back.
+            (Reader as I2C_Handler)?.Do_All_Reads();
+            if (Reader.Settings.FirmwareType.BoardType == BoardTypeSetting.BoardTypes.costOptimised)
+                Reader.Settings.SetToGPDefault();
+            else if (Reader.Settings.FirmwareType.BoardType == BoardTypeSetting.BoardTypes.singlePumpModule)
+                Reader.Settings.SetToSPMDefault();
 
-            Buffer = new JitterBuffer<StreamValuesReceivedArgs>(62,0.1);
-            // Values from the reader first go into the jitter buffer. Only the items it releases
-            // reach NewStreamVals, which updates the plots and the log.
-            Reader.StreamValuesReceived += delegate (Object s, StreamValuesReceivedArgs e) { Buffer.Add(e); };
-            Buffer.ItemReleased += NewStreamVals;
             // The three analog sources are built from the offset and gain settings of the newly
             // connected board. They must exist before the first released stream value, because
             // NewStreamVals writes into them.
@@ -606,6 +691,32 @@ namespace GalviNix.viewmodel
             // Runs after the properties are announced so the unit label matches the mode and input
             // read from the board.
             updateManualUnits();
+        }
+
+        /// <summary>
+        /// Called by the connection as it closes: the pump has no reader from then on.
+        /// </summary>
+        private void connectionClosed()
+        {
+            comID = -1;
+            TabName = "New Tab";
+        }
+
+        /// <summary>
+        /// Switches the pump off, as Stop All does for every pump.
+        /// </summary>
+        public void stop_this()
+        {
+            if (Reader != null)
+                Enabled = false;
+        }
+
+        /// <summary>
+        /// The pump's comID, -1 when not connected.
+        /// </summary>
+        public int get_reader()
+        {
+            return comID;
         }
 
         private void storeSettings(Object dummy)
@@ -663,6 +774,31 @@ namespace GalviNix.viewmodel
                 RaisePropertyChangedEvent(p.Name);
             }
         }
+        private void saveSettingsFile(Object dummy)
+        {
+            if (Reader == null)
+                return;
+            var sfd = new SaveFileDialog();
+            sfd.Filter = "Settings File (*.csv)|*.csv";
+            if (sfd.ShowDialog() == true)
+                Reader.Settings.SaveToFile(sfd.FileName);
+        }
+
+        private void loadSettingsFile(Object dummy)
+        {
+            if (Reader == null)
+                return;
+            var ofd = new OpenFileDialog();
+            ofd.Filter = "Settings File (*.csv)|*.csv";
+            if (ofd.ShowDialog() != true)
+                return;
+            Reader.Settings.LoadFromFile(ofd.FileName);
+            foreach (PropertyInfo p in GetType().GetProperties())
+            {
+                RaisePropertyChangedEvent(p.Name);
+            }
+        }
+
         private void zeroPressure(Object dummy)
         {
 
@@ -683,18 +819,29 @@ namespace GalviNix.viewmodel
             
         }
 
-        private void startLogging(Object dummy)
+        public void startLogging(Object? dummy = null)
         {
             loggingEnabled = true;
         }
-        private void stopAndSaveLoggedValues(Object dummy)
+        public void stopAndSaveLoggedValues(Object? dummy = null)
         {
             // Logging stops before the dialog opens, so no points are added while the user picks a
             // file.
             loggingEnabled = false;
-            var sfd = new SaveFileDialog();
-            sfd.Filter = "CSV File (*.csv)|*.csv";
-            if (sfd.ShowDialog() == true)
+            string? fileName = null;
+            if (SaveFolderSelected)
+            {
+                fileName = Path.Combine(SaveFolder, "Pump" + ID + "_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".csv");
+                SaveFolderSelected = false;
+            }
+            else
+            {
+                var sfd = new SaveFileDialog();
+                sfd.Filter = "CSV File (*.csv)|*.csv";
+                if (sfd.ShowDialog() == true)
+                    fileName = sfd.FileName;
+            }
+            if (fileName != null)
             {
                 var strBuff = new StringBuilder();
                 // The header is filled in with the current pressure unit, so the pressure column
@@ -723,7 +870,7 @@ namespace GalviNix.viewmodel
                 }
                 try
                 {
-                    File.WriteAllText(sfd.FileName, strBuff.ToString());
+                    File.WriteAllText(fileName, strBuff.ToString());
                 } catch (Exception)
                 {
                     MessageBox.Show(Properties.Resources.FailedToOverwriteLogFileWarning, Properties.Resources.FailedToOverwriteLogFileTitle, MessageBoxButton.OK, MessageBoxImage.Error);

@@ -6,9 +6,7 @@ using I2CEvalKit2.model;
 using MCP2221IO;
 using System.Windows.Controls;
 using static System.Net.Mime.MediaTypeNames;
-using static MCP2221;
 using System.Runtime.Intrinsics.X86;
-using static I2CEvalKit2.model.Util;
 
 namespace I2CEvalKit2.viewmodel
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using MCP2221IO;
-using static MCP2221;
 using System.Timers;
 using System.Runtime.CompilerServices;
 
@@ -17,6 +16,30 @@ namespace I2CEvalKit2.viewmodel
     {
         private bool isControlVisiable = true;
         public ICommand ToggleControlVisiability { get; private set; }
+        public ICommand StartLogAll { get; private set; }
+        public ICommand StopLogAll { get; private set; }
+
+        private bool plotEnabled = true;
+        public bool PlotEnabled
+        {
+            get => plotEnabled;
+            set {
+                plotEnabled = value;
+                VeiwModelAnchor.broadcast_plot_enabled(value);
+                RaisePropertyChangedEvent("PlotEnabled");
+            }
+        }
+
+        /// <summary>
+        /// Plot time for every pump; the item's Tag holds the seconds.
+        /// </summary>
+        public ComboBoxItem PlotTimeSelection
+        {
+            set {
+                if (value != null)
+                    VeiwModelAnchor.broadcast_plot_time_selection(int.Parse(value.Tag.ToString()!));
+            }
+        }
 
         public bool IsControlVisiable
         {
@@ -33,9 +56,26 @@ namespace I2CEvalKit2.viewmodel
             IsControlVisiable = !isControlVisiable;
         }
 
+        /// <summary>
+        /// Logs every connected pump into one folder the user picks.
+        /// </summary>
+        private void startLogAll(object sender)
+        {
+            var dialog = new OpenFolderDialog();
+            if (dialog.ShowDialog() == true)
+                VeiwModelAnchor.log_all(true, dialog.FolderName);
+        }
+
+        private void stopLogAll(object sender)
+        {
+            VeiwModelAnchor.log_all(false, "");
+        }
+
         public MainWindowViewModel()
         {
             ToggleControlVisiability = new DelegateCommand(toggleControlVisiability);
+            StartLogAll = new DelegateCommand(startLogAll);
+            StopLogAll = new DelegateCommand(stopLogAll);
         }
     }
 }

@@ -5,9 +5,7 @@ using MCP2221IO;
 using I2CEvalKit2.model;
 using System.Windows.Controls;
 using System.Windows;
-using static MCP2221;
 using static System.Net.Mime.MediaTypeNames;
-using LiveCharts.Defaults;
 
 namespace I2CEvalKit2.viewmodel
 {

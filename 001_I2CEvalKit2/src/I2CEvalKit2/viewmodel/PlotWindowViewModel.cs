@@ -196,14 +196,12 @@ namespace I2CEvalKit2.viewmodel
                     PumpHandleB = null;
                     selectedPortB = value;
                     IsSecondPumpConnected = false;
-                    // This raises "SelectedPort", not "SelectedPortB", so bindings to
-                    // SelectedPortB are not told.
-                    RaisePropertyChangedEvent("SelectedPort");
+                    RaisePropertyChangedEvent("SelectedPortB");
                     resetB();
                 }
                 else
                 {
-                    selectedPortB = value; PumpHandleB = value; IsSecondPumpConnected = true; RaisePropertyChangedEvent("SelectedPort");
+                    selectedPortB = value; PumpHandleB = value; IsSecondPumpConnected = true; RaisePropertyChangedEvent("SelectedPortB");
                 }
                 
             }
