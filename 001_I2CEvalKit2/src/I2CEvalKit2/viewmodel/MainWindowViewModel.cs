@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using MCP2221IO;
+using I2CEvalKit2.model;
 using System.Timers;
 using System.Runtime.CompilerServices;
 
@@ -18,6 +19,7 @@ namespace I2CEvalKit2.viewmodel
         public ICommand ToggleControlVisiability { get; private set; }
         public ICommand StartLogAll { get; private set; }
         public ICommand StopLogAll { get; private set; }
+        public ICommand ScanI2C { get; private set; }
 
         private bool plotEnabled = true;
         public bool PlotEnabled
@@ -71,11 +73,20 @@ namespace I2CEvalKit2.viewmodel
             VeiwModelAnchor.log_all(false, "");
         }
 
+        /// <summary>
+        /// Rebuilds the list of I2C boards, e.g. after a bus error or a bridge plugged in later.
+        /// </summary>
+        private void scanI2C(object sender)
+        {
+            ReaderHandler.Update_I2C();
+        }
+
         public MainWindowViewModel()
         {
             ToggleControlVisiability = new DelegateCommand(toggleControlVisiability);
             StartLogAll = new DelegateCommand(startLogAll);
             StopLogAll = new DelegateCommand(stopLogAll);
+            ScanI2C = new DelegateCommand(scanI2C);
         }
     }
 }
