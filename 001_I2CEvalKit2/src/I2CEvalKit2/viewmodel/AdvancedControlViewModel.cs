@@ -76,6 +76,16 @@ namespace I2CEvalKit2.viewmodel
         /// </summary>
         public List<BoardSetting>? AllSettings => Reader?.Settings.AllSettings;
 
+        /// <summary>
+        /// This view's own unit items, copied from the shared lists: a ComboBoxItem can have only
+        /// one parent, so pump views can't share them.
+        /// </summary>
+        public List<DigitalPressureOption> DigitalPressureOptions =>
+            DigitalPressureUtility.DigitalPressureOptions.Select(o => new DigitalPressureOption((string)o.Content, o.Unit)).ToList();
+
+        public List<FlowUnitOption> FlowUnitOptions =>
+            FlowUnitUtility.FlowUnitOptions.Select(o => new FlowUnitOption((string)o.Content, o.Unit)).ToList();
+
         public DigitalPressureUtility.Units DigitalPressureUnit
         {
             get { return Reader?.Settings.PressureScaling.Unit ?? DigitalPressureUtility.Units.mBar; }
