@@ -77,14 +77,16 @@ namespace I2CEvalKit2.viewmodel
         public List<BoardSetting>? AllSettings => Reader?.Settings.AllSettings;
 
         /// <summary>
-        /// This view's own unit items, copied from the shared lists: a ComboBoxItem can have only
-        /// one parent, so pump views can't share them.
+        /// This view's own unit items, copied once from the shared lists when first bound: a
+        /// ComboBoxItem can have only one parent, so pump views can't share them.
         /// </summary>
-        public List<DigitalPressureOption> DigitalPressureOptions =>
+        public List<DigitalPressureOption> DigitalPressureOptions => digitalPressureOptions ??=
             DigitalPressureUtility.DigitalPressureOptions.Select(o => new DigitalPressureOption((string)o.Content, o.Unit)).ToList();
+        private List<DigitalPressureOption>? digitalPressureOptions;
 
-        public List<FlowUnitOption> FlowUnitOptions =>
+        public List<FlowUnitOption> FlowUnitOptions => flowUnitOptions ??=
             FlowUnitUtility.FlowUnitOptions.Select(o => new FlowUnitOption((string)o.Content, o.Unit)).ToList();
+        private List<FlowUnitOption>? flowUnitOptions;
 
         public DigitalPressureUtility.Units DigitalPressureUnit
         {
