@@ -115,9 +115,9 @@ namespace Dragablz
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
             base.OnItemsChanged(e);
+            if (emptiedClient == null || Items.Count > 0) return;
             Window? window = Window.GetWindow(this);
-            if (emptiedClient != null && Items.Count == 0 && window != null
-                && emptiedClient.TabEmptiedHandler(this, window) == TabEmptiedResponse.CloseWindowOrLayoutBranch)
+            if (window != null && emptiedClient.TabEmptiedHandler(this, window) == TabEmptiedResponse.CloseWindowOrLayoutBranch)
                 window.Close();
         }
 
