@@ -11,7 +11,7 @@ namespace System.Threading
         /// </summary>
         const int EIGHT_BYTES = 8;
         /// <summary>
-        /// Threshold of 5 * 10000 = 50000, compared against raw Stopwatch ticks of a 1 ms wait.
+        /// Threshold of 5 * 10000 = 50000 100-ns ticks, 5 ms, compared against the time a 1 ms wait took.
         /// </summary>
         const int SLOW = 5 * TEN_THOUSAND_TICKS;
         const int WAIT_ONE = 1;
@@ -93,7 +93,7 @@ namespace System.Threading
 
                             // Checking ticks detects hibernation.
                             // Use small sleep time to detect master clockstate and correct on change - subsequent tests will shortcut to inactive as quick as possible.
-                            if (_watch.ElapsedTicks > SLOW)
+                            if (_watch.Elapsed.Ticks > SLOW)
                             {
                                 // If elapsed ticks exceed the threshold, system is slow.
                                 Configure();

@@ -145,4 +145,12 @@ public class I2C_HandlerTests
         Assert.True(handler.Do_All_Reads());
         Assert.Equal(BoardTypeSetting.BoardTypes.costOptimised, handler.Settings.FirmwareType.BoardType);
     }
+
+    [Fact]
+    public void AFailedBulkReadLeavesThePollingUnblocked()
+    {
+        handler.TriggerRead(new BoardIntSetting(0, 99, "Not a register", false));
+        Assert.False(handler.Do_All_Reads());
+        Assert.False(I2C_Handler.I2C_is_blocked);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using I2CEvalKit2.model;
 using I2CEvalKit2.viewmodel;
 using Xunit;
@@ -31,8 +32,10 @@ public class BoardSettingsTests
         var settings = new BoardSettings(false);
         settings.SetVal.Value = 5;
         settings.Mode.Value = 2;
+        settings.Enabled.Value = 1;
         settings.FirmwareVersion.Value = 7;
         settings.RestoreDefaults();
+        Assert.Equal(0, settings.Enabled.Value);
         Assert.Equal(250, settings.SetVal.Value);
         Assert.Equal(0, settings.Mode.Value);
         Assert.Equal(7, settings.FirmwareVersion.Value);
@@ -66,6 +69,25 @@ public class BoardSettingsTests
         Assert.Equal(900, settings.PowerLimitMilliwatts.Value);
         Assert.Equal(12.25, settings.SetVal.Value);
         Assert.False(settings.SetVal.Written);
+    }
+
+    [Fact]
+    public void AFloatLineReadsBackTheSameWhereTheDecimalSeparatorIsAComma()
+    {
+        var settings = new BoardSettings(false);
+        settings.SetVal.Value = 12.5;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            string line = settings.SetVal.ToString();
+            settings.SetVal.Value = 0;
+            Assert.True(settings.SetVal.FromString(line));
+            Assert.Equal(12.5, settings.SetVal.Value);
+        }
+        finally { CultureInfo.CurrentCulture = before; }
     }
 }
 
@@ -109,6 +131,16 @@ public class BoardPressureConfigurationTests
         Assert.Equal(AnalogPressureUtility.PressureUnits.mBar, settings.PressureConfiguration.PressureUnit);
         Assert.Equal(2130, settings.Ana2Gain.Value);
     }
+
+    [Fact]
+    public void AnUnlistedBoardTypeIsNamedUnknownAndScaledAsAnUnknownBoard()
+    {
+        var settings = new BoardSettings(false);
+        settings.FirmwareType.Value = 0;
+        Assert.Equal("Unknown", settings.FirmwareType.Name);
+        ReadAll(settings);
+        Assert.Equal(AnalogPressureUtility.PressureUnits.mBar, settings.PressureConfiguration.PressureUnit);
+    }
 }
 
 public class AnalogSourceTests
@@ -122,6 +154,7 @@ public class AnalogSourceTests
 
         source.Offset = "none";
         source.Gain = "";
+        source.Offset = "1a";
         Assert.Equal(1, offset.Value);
         Assert.Equal(4, gain.Value);
 
@@ -130,6 +163,29 @@ public class AnalogSourceTests
         Assert.Equal(8, gain.Value);
         source.Value = 6;
         Assert.Equal(0.5, source.ValueScaled);
+
+        var older = new GalviNix.viewmodel.AnalogSource(new GalviNix.model.BoardFloatSetting(1, 24), new GalviNix.model.BoardFloatSetting(4, 25));
+        older.Gain = "4x";
+        Assert.Equal("4", older.Gain);
+    }
+}
+
+public class PumpViewModelTests
+{
+    [Fact]
+    public void WithoutABoardCommandsDoNothingAndTextThatIsNoNumberIsRefused()
+    {
+        var pump = new AdvancedControlViewModel();
+        pump.StartStopPump.Execute(null);
+        pump.RestoreDefaults.Execute(null);
+        Assert.False(pump.Enabled);
+        pump.PidProportional = "5 mW";
+        Assert.Equal("0", pump.PidProportional);
+
+        var older = new GalviNix.viewmodel.SimplePlotViewModel();
+        older.StartStopPump.Execute(null);
+        older.SetTargetPowerFromString.Execute(null);
+        Assert.Null(older.TargetPowerString);
     }
 }
 

@@ -21,6 +21,7 @@ namespace GalviNix.model
         /// the GUI launch hanging if the copm port can't be read
         /// </summary>
         private Timer timeoutTimer = new Timer();
+        private int readPending;
 
 
         public BoardSetting()
@@ -29,19 +30,21 @@ namespace GalviNix.model
             // Fires once only; a timeout reports failure a single time per ReadInitiated.
             timeoutTimer.AutoReset = false;
             timeoutTimer.Elapsed += (s, e) => 
-                { SettingRead?.Invoke(this, new SettingReadEventArgs(false)); };
+                { if (System.Threading.Interlocked.Exchange(ref readPending, 0) == 1) SettingRead?.Invoke(this, new SettingReadEventArgs(false)); };
         }
 
         public void ReadInitiated()
         {
+            readPending = 1;
             timeoutTimer.Start();
         }
 
         public void CallSettingRead()
         {
-            // Stopping first prevents a late timeout reporting failure after a successful read,
-            // unless the timer has already elapsed.
+            // Stopping first, and clearing the pending read, keeps a timeout already queued from
+            // reporting failure after a successful read.
             timeoutTimer.Stop();
+            readPending = 0;
             SettingRead?.Invoke(this, new SettingReadEventArgs(true));
         }
     }

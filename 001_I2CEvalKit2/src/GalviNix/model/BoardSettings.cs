@@ -69,7 +69,7 @@ namespace GalviNix.model
         {
             // Indices must stay unique, because a read response updates only the first setting
             // with a matching index. Indices 3 to 9, 32, 34 and 35 are not assigned here.
-            Enabled = new BoardIntSetting(1, 0);
+            Enabled = new BoardIntSetting((short)(startEnabled ? 1 : 0), 0);
             PowerLimitMilliwatts = new BoardIntSetting(1000, 1);
             EnableStreamMode = new BoardIntSetting(1, 2);
             // With Written false, the SerialReader writer loop sends this value on its first pass,
@@ -193,10 +193,9 @@ namespace GalviNix.model
         };
 
         /// <summary>
-        /// The dictionary indexer throws KeyNotFoundException when the value is not a listed type,
-        /// for example when a board reports 0 or 5.
+        /// A value that is not a listed type, for example 0 or 5 from a board, is named as unknown.
         /// </summary>
-        public string Name { get { return BoardNames[BoardType]; } }
+        public string Name { get { return BoardNames.GetValueOrDefault(BoardType, BoardNames[BoardTypes.unknown]); } }
         public BoardTypes BoardType { get { return (BoardTypes)Value; } }
 
         /// <summary>

@@ -18,8 +18,8 @@ namespace GalviNix.view
         }
 
         /// <summary>
-        /// Binds two-way by default, and each newly assigned collection is hooked by
-        /// OnLineSeriesChanged.
+        /// Binds two-way by default, and each newly assigned collection is hooked, and the old one
+        /// unhooked, by OnLineSeriesChanged.
         /// </summary>
         public static readonly DependencyProperty LineSeriesProperty = DependencyProperty.Register(
                 "LineSeries",
@@ -39,10 +39,13 @@ namespace GalviNix.view
         {
             ZedGraphWpf v = sender as ZedGraphWpf;
             ObservableCollection<double> l = e.NewValue as ObservableCollection<double>;
-            // A null collection hooks nothing, so the plot stays as it was.
+            if (e.OldValue is ObservableCollection<double> old)
+                old.CollectionChanged -= v.lineSeriesChanged;
+            // A null collection hooks nothing, so the plot stays as it was; a new one is drawn at once.
             if (l != null)
             {
                 l.CollectionChanged += v.lineSeriesChanged;
+                v.lineSeriesChanged(l, null);
             }
         }
 

@@ -79,13 +79,13 @@ namespace GalviNix.viewmodel
             get { return Max - Min; }
         }
 
-        private void notify() { RaisePropertyChangedEvent("Offset"); RaisePropertyChangedEvent("Gain"); RaisePropertyChangedEvent("Min"); RaisePropertyChangedEvent("Max"); RaisePropertyChangedEvent("Range"); }
+        private void notify() { RaisePropertyChangedEvent("Offset"); RaisePropertyChangedEvent("Gain"); RaisePropertyChangedEvent("Min"); RaisePropertyChangedEvent("Max"); RaisePropertyChangedEvent("Range"); RaisePropertyChangedEvent("ValueScaled"); }
 
         private bool isANumber(string s)
         {
-            // Succeeds if any run of digits appears anywhere in s.
+            // Succeeds if a run of digits appears in s and float.Parse takes it.
             Match m = Regex.Match(s, @"(\d+\.?\d*)");
-            return m.Success;
+            return m.Success && float.TryParse(s, out _);
         }
     }
 }

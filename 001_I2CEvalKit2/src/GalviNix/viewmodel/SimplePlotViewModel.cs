@@ -15,7 +15,7 @@ namespace GalviNix.viewmodel
     /// <summary>
     /// Plots the last five seconds of streamed pump values and forwards UI commands and settings to
     /// the serial reader; Reader is null until Connect succeeds, so Enabled and TargetPower throw
-    /// before then.
+    /// before then, and the commands do nothing.
     /// </summary>
     public class SimplePlotViewModel : ObservableObject
     {
@@ -144,6 +144,8 @@ namespace GalviNix.viewmodel
 
         private void startStopPump(object dummy)
         {
+            if (Reader == null)
+                return;
             Enabled = !Enabled;
         }
 
@@ -173,6 +175,8 @@ namespace GalviNix.viewmodel
 
         private void setTargetPowerFromString(object dummy)
         {
+            if (Reader == null)
+                return;
             // Takes the first unsigned number in the text; "25.5 mW" gives 25.5 and a target
             // exponent of about 1.41. Zero gives log10 of 0, negative infinity.
             var match = Regex.Match(TargetPowerString, @"(\d+\.?\d*)");

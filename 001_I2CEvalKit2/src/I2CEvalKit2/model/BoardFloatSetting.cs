@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace I2CEvalKit2.model
 {
@@ -17,7 +18,7 @@ namespace I2CEvalKit2.model
         {
             get => Value.ToString();
             // Parses with the current culture, so a comma decimal locale reads "1.5" differently.
-            set => Value = float.Parse(value);
+            set => Value = double.Parse(value);
         }
 
         public double DefaultValue { get; private set; }
@@ -32,16 +33,17 @@ namespace I2CEvalKit2.model
             // The value taken at construction counts as already matching the board.
             Written = true;
         }
-        public override string ToString() { return Index.ToString() + ", " + Value.ToString(); }
+        public override string ToString() { return Index.ToString() + ", " + Value.ToString(CultureInfo.InvariantCulture); }
         /// <summary>
-        /// Expects "index, value"; returns false if the index differs and throws on malformed text.
+        /// Expects "index, value" with a decimal point, as ToString writes it whatever the culture;
+        /// returns false if the index differs and throws on malformed text.
         /// </summary>
         public override bool FromString(string input)
         {
             var components = input.Split(',');
             if (Index == int.Parse(components[0]))
             {
-                Value = double.Parse(components[1]);
+                Value = double.Parse(components[1], CultureInfo.InvariantCulture);
                 return true;
             }
             return false;

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace I2CEvalKit2.model
 {
   public class BoardPressureConfiguration
@@ -71,8 +73,9 @@ namespace I2CEvalKit2.model
 
     /// <summary>
     /// Called once per setting, by a read or by its timeout; the handler detaches so each setting
-    /// counts only once.
+    /// counts only once. Reads and timeouts come on different threads, so calls run one at a time.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void settingRead(object? sender, EventArgs e)
     {
       BoardSetting setting = (BoardSetting)sender!;
@@ -82,7 +85,7 @@ namespace I2CEvalKit2.model
       // against it.
       if (liveSettings.Count() >= 3)
       {
-        double nomGain = nominalGainAtmmHg[type.BoardType];
+        double nomGain = nominalGainAtmmHg.GetValueOrDefault(type.BoardType, nominalGainAtmmHg[BoardTypeSetting.BoardTypes.unknown]);
         if(type.BoardType == BoardTypeSetting.BoardTypes.singlePumpModule)
         {
           // The single pump module is treated as mBar, and canSetUnit stays false so its unit

@@ -34,6 +34,7 @@ public abstract class BoardSetting : ObservableObject
   /// One-shot timer that reports a failed read when no reply comes within 1000 ms.
   /// </summary>
   private System.Timers.Timer timeoutTimer = new System.Timers.Timer();
+  private int readPending;
 
   public event EventHandler<SettingReadEventArgs>? SettingRead;
 
@@ -43,9 +44,11 @@ public abstract class BoardSetting : ObservableObject
     timeoutTimer.Interval = 1000;
     timeoutTimer.AutoReset = false;
     // The timer fires on a thread-pool thread, so SettingRead handlers may run off the UI thread.
+    // A read completed meanwhile has cleared readPending, so no failure follows its success.
     timeoutTimer.Elapsed += (s, e) =>
     {
-      SettingRead?.Invoke(this, new SettingReadEventArgs(false));
+      if (Interlocked.Exchange(ref readPending, 0) == 1)
+        SettingRead?.Invoke(this, new SettingReadEventArgs(false));
     };
   }
 
@@ -55,12 +58,14 @@ public abstract class BoardSetting : ObservableObject
   /// </summary>
   public void ReadInitiated()
   {
+    readPending = 1;
     timeoutTimer.Start();
   }
 
   public void CallSettingRead()
   {
     timeoutTimer.Stop();
+    readPending = 0;
     SettingRead?.Invoke(this, new SettingReadEventArgs(true));
   }
 

@@ -81,12 +81,12 @@ public class BoardSettings
 
 
   /// <summary>
-  /// Builds every register with its index and default; streaming_mode only sets the default for
-  /// index 2.
+  /// Builds every register with its index and default; startEnabled sets the default of index 0
+  /// and streaming_mode that of index 2.
   /// </summary>
   public BoardSettings(bool startEnabled, short streaming_mode = 1)
   {
-    Enabled = new BoardIntSetting(1, 0, "Pump Enabled", false);
+    Enabled = new BoardIntSetting((short)(startEnabled ? 1 : 0), 0, "Pump Enabled", false);
     PowerLimitMilliwatts = new BoardIntSetting(1000, 1, "Power Limit", false);
     EnableStreamMode = new BoardIntSetting(streaming_mode, 2, "Enable Streaming Mode", false);
     // Starts unwritten so the streaming mode is pushed to the board even though it equals the
@@ -299,13 +299,13 @@ public class BoardSettings
       line = sr.ReadLine(); // consume that header...
 
 
-      // Each line is applied to the first setting with a matching index; lines with an unknown
-      // index are ignored.
+      // Each line is applied to the first writable setting with a matching index; lines with an
+      // unknown or read-only index are ignored, so the board's own readings stay.
       while ((line = sr.ReadLine()) != null)
       {
         foreach (BoardSetting setting in AllSettings)
         {
-          if (setting.FromString(line))
+          if (!setting.ReadOnly && setting.FromString(line))
           {
             break;
           }

@@ -15,9 +15,9 @@ public class BoardTypeSetting : BoardIntSetting
   }
 
   /// <summary>
-  /// Throws for a type number the board reports that is not listed in BoardNames.
+  /// A type number the board reports that is not listed in BoardNames is named as unknown.
   /// </summary>
-  public string Name { get { return BoardNames[BoardType]; } }
+  public string Name { get { return BoardNames.GetValueOrDefault(BoardType, BoardNames[BoardTypes.unknown]); } }
 
   public BoardTypes BoardType
   {
@@ -28,7 +28,7 @@ public class BoardTypeSetting : BoardIntSetting
   }
 
   /// <summary>
-  /// Needs an entry for every BoardTypes member or Name throws.
+  /// Has an entry for every BoardTypes member.
   /// </summary>
   private Dictionary<BoardTypes, string> BoardNames = new Dictionary<BoardTypes, string>()
   {

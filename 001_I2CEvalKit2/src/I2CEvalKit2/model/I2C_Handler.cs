@@ -367,7 +367,8 @@ namespace I2CEvalKit2.model
         }
 
         /// <summary>
-        /// Runs the queued reads directly while I2C_is_blocked keeps every handler's step loop out.
+        /// Runs the queued reads directly, and empties the queue, while I2C_is_blocked keeps every
+        /// handler's step loop out.
         /// </summary>
         public bool Do_All_Reads() {
             try
@@ -393,17 +394,19 @@ namespace I2CEvalKit2.model
                             queue_setting.CallSettingRead();
                         }
                     }
+                    Readlist.Clear();
                 }
                 I2C_is_blocked = false;
                 return true;
             } catch {
+                I2C_is_blocked = false;
                 return false;
             }
         }
 
         public override void TriggerRead(BoardSetting setting)
         {
-            Readlist.Enqueue(setting);
+            lock (Readlist) { Readlist.Enqueue(setting); }
         }
      
         public int SettingsLeftToRead() {

@@ -90,7 +90,7 @@ namespace I2CEvalKit2.model
                 isInit = true;
                 // This is a background thread, so it does not keep the process alive. It runs each
                 // open I2C handler's step in turn. The lock on each Connection keeps
-                // Close_Connection from nulling a slot mid-step, and exceptions are swallowed so
+                // Close_Connection from closing or nulling a slot mid-step, and exceptions are swallowed so
                 // one failing pump does not stop the others.
                 new Thread(() => {
                     Thread.CurrentThread.IsBackground = true;
@@ -108,15 +108,16 @@ namespace I2CEvalKit2.model
                     }
                 }).Start();
                 // Every second the serial port list is rebuilt from the port names currently
-                // present.
+                // present, and published once filled.
                 timer.Elapsed += (object s, ElapsedEventArgs e) => {
                     string[] portnames = SerialPort.GetPortNames();
                     lock (COM_Ports) {
-                        COM_Ports = new List<COM_Connection>();
+                        var ports = new List<COM_Connection>();
                         foreach (string portname in portnames)
                         {
-                            COM_Ports.Add(new COM_Connection(portname));
+                            ports.Add(new COM_Connection(portname));
                         }
+                        COM_Ports = ports;
                     }
 
                     return; 
@@ -205,7 +206,7 @@ namespace I2CEvalKit2.model
             try
             {
                 ConnectionType? port = Pumps[comID].port;
-                Pumps[comID].Close();
+                lock (Pumps[comID]) { Pumps[comID].Close(); }
                 if(port != null) {
                     // Nulling rather than removing keeps Connected_Ports aligned with Pumps.
                     Connected_Ports[GetComID(port.name)] = null;

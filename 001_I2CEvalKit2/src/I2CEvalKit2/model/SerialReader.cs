@@ -65,10 +65,10 @@ namespace I2CEvalKit2.model
             new Thread(() =>
             {
                 Thread.CurrentThread.IsBackground = true;
-                // This loop never exits. After Close, the IsOpen checks drop its writes, but it
-                // still marks settings as written. Each sent setting is followed by a 50 ms pause,
-                // and each sweep by 10 ms.
-                while (true)
+                // The loop ends once the port is closed. A setting is marked written before its
+                // command is made, so a change made meanwhile is sent on the next sweep. Each sent
+                // setting is followed by a 50 ms pause, and each sweep by 10 ms.
+                while (sp.IsOpen)
                 {
                     foreach (BoardSetting s in Settings.AllSettings)
                     {
@@ -77,12 +77,12 @@ namespace I2CEvalKit2.model
                             BoardIntSetting i = (BoardIntSetting)s;
                             if (!i.Written)
                             {
+                                i.Written = true;
                                 // For example, Enabled at 1 gives "#W0,1".
                                 string cmd = String.Format("#W{0},{1}", i.Index, i.Value);
                                 // The lock serialises writes from this thread with TriggerRead
                                 // calls made on other threads.
                                 lock (sp) { if (sp.IsOpen) { sp.WriteLine(cmd); } }
-                                i.Written = true;
                                 Thread.Sleep(50);
                             }
                         }
@@ -91,12 +91,12 @@ namespace I2CEvalKit2.model
                             BoardFloatSetting f = (BoardFloatSetting)s;
                             if (!f.Written)
                             {
+                                f.Written = true;
                                 // Invariant culture with four decimals. For example,
                                 // PidProportionalCoeff at 100 gives "#W14,100.0000".
                                 String cmd = String.Format(CultureInfo.InvariantCulture, "#W{0},{1:F4}", f.Index, f.Value);
                                 Console.WriteLine(cmd);
                                 lock (sp) { if (sp.IsOpen) { sp.WriteLine(cmd); } }
-                                f.Written = true;
                                 Thread.Sleep(50);
                             }
                         }

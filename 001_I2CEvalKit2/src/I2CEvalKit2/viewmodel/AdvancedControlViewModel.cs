@@ -146,8 +146,9 @@ namespace I2CEvalKit2.viewmodel
         public bool Enabled
         {
             get { return enabled; }
-            // Every set writes the on or off state to the board as 1 or 0.
-            set { enabled = value; Reader.Settings.Enabled.Value = (short) (value ? 1 : 0); RaisePropertyChangedEvent("Enabled"); }
+            // Every set writes the on or off state to the board as 1 or 0; with no board the pump
+            // stays off, and the view is told so.
+            set { if (Reader != null) { enabled = value; Reader.Settings.Enabled.Value = (short) (value ? 1 : 0); } RaisePropertyChangedEvent("Enabled"); }
         }
 
         private string[] comPorts;
@@ -216,9 +217,9 @@ namespace I2CEvalKit2.viewmodel
             {
                 if (!isANumber(value))     
                     return;          
-                // The text is parsed as a float and then cast to Int16, so any fraction is cut
-                // off. For example, "12.7" becomes 12.
-                Int16 newVal = (Int16)float.Parse(value, CultureInfo.InvariantCulture);
+                // The text is parsed as a float, held within the Int16 range and cast, so any
+                // fraction is cut off. For example, "12.7" becomes 12.
+                Int16 newVal = (Int16)Math.Clamp(float.Parse(value, CultureInfo.InvariantCulture), Int16.MinValue, Int16.MaxValue);
                 if (newVal == Reader.Settings.PowerLimitMilliwatts.Value)
                     return;
                 // Any limit above 1000 mW needs confirmation, and the value is capped at 3000
@@ -733,6 +734,8 @@ namespace I2CEvalKit2.viewmodel
 
         private void storeSettings(Object dummy)
         {
+            if (Reader == null)
+                return;
             MessageBoxResult result = MessageBox.Show(Properties.Resources.OverwriteSettingsWarning,
                 Properties.Resources.OverwriteSettingsQuestion, MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (result == MessageBoxResult.Yes)
@@ -780,6 +783,8 @@ namespace I2CEvalKit2.viewmodel
 
         private void restoreDefaults(Object dummy)
         {
+            if (Reader == null)
+                return;
             Reader.Settings.RestoreDefaults();
             foreach (PropertyInfo p in GetType().GetProperties())
             {
@@ -867,7 +872,7 @@ namespace I2CEvalKit2.viewmodel
                 {
                     //Force excel not to convert date format
                     
-                    strBuff.Append(string.Format("\"=\"\"{0}\"\"\",", point.receivedTime.ToString("dd/MM/yyyy hh:mm:ss.fff")));
+                    strBuff.Append(string.Format("\"=\"\"{0}\"\"\",", point.receivedTime.ToString("dd/MM/yyyy HH:mm:ss.fff")));
                     strBuff.Append(string.Format("{0},", fakeTimestamp.ToString(CultureInfo.InvariantCulture)));
                     strBuff.Append(string.Format("{0},", point.milliWatts.ToString(CultureInfo.InvariantCulture)));
                     strBuff.Append(string.Format("{0},", point.volts.ToString(CultureInfo.InvariantCulture)));
@@ -883,22 +888,21 @@ namespace I2CEvalKit2.viewmodel
                 try
                 {
                     File.WriteAllText(fileName, strBuff.ToString());
+                    // The log is cleared only once it is written. If the dialog is cancelled or the
+                    // write fails, the points are kept but logging stays off.
+                    LoggedPoints.Clear();
                 } catch (Exception)
                 {
                     MessageBox.Show(Properties.Resources.FailedToOverwriteLogFileWarning, Properties.Resources.FailedToOverwriteLogFileTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-
-                // The log is cleared only after a file was chosen. If the dialog is cancelled, the
-                // points are kept but logging stays off.
-                LoggedPoints.Clear();
             }
            
         }
         private bool isANumber(string s)
         {
-            // Succeeds when the string contains at least one digit anywhere in it.
+            // Succeeds when the string contains a digit and parses as a number.
             Match m = Regex.Match(s, @"(\d+\.?\d*)");
-            return m.Success;
+            return m.Success && float.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _);
         } 
 
     }

@@ -49,8 +49,6 @@ namespace I2CEvalKit2.viewmodel
         public string Offset { 
             get => offset.Value.ToString("G5"); 
             set{
-                // The check passes if any digit run appears, so text such as "1a" still reaches
-                // float.Parse and throws there.
                 if(isANumber(value))
                     offset.Value = float.Parse(value);
                 // Notify even when the input is rejected, so the box reverts to the stored value.
@@ -79,12 +77,13 @@ namespace I2CEvalKit2.viewmodel
             RaisePropertyChangedEvent("Min");
             RaisePropertyChangedEvent("Max");
             RaisePropertyChangedEvent("Range");
+            RaisePropertyChangedEvent("ValueScaled");
         }
 
         private bool isANumber(string s)
         {
-            // Unanchored match, so it only requires one digit somewhere in the string.
-            return System.Text.RegularExpressions.Regex.Match(s, @"(\d+\.?\d*)").Success;
+            // A digit somewhere in the string, and text that float.Parse takes.
+            return System.Text.RegularExpressions.Regex.Match(s, @"(\d+\.?\d*)").Success && float.TryParse(s, out _);
         }
     }
 }

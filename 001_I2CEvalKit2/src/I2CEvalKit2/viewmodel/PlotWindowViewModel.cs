@@ -36,7 +36,7 @@ namespace I2CEvalKit2.viewmodel
         /// Slots are set to null, not removed, so every loop over these lists must skip nulls.
         /// </summary>
         public static void removeVeiwModel(int id) { PumpVeiws[id] = null; }
-        public static void removePlotWindowVeiwModel(int id) { PlotWindows[id] = null; }
+        public static void removePlotWindowVeiwModel(int id) { PlotWindows[id]?.timer.Dispose(); PlotWindows[id] = null; }
 
         public static void stop_all(object dummy)
         {
@@ -109,9 +109,10 @@ namespace I2CEvalKit2.viewmodel
         public AdvancedControlViewModel PumpHandleB { get => pumpHandleB; private set { pumpHandleB = value; RaisePropertyChangedEvent(nameof(PumpHandleB)); } }
 
         /// <summary>
-        /// Refreshes the port list each second; it fires on a pool thread, not the UI thread.
+        /// Refreshes the port list each second; it fires on a pool thread, not the UI thread. It is
+        /// disposed when the view model leaves the registry.
         /// </summary>
-        private System.Timers.Timer timer = new System.Timers.Timer(1000);
+        internal System.Timers.Timer timer = new System.Timers.Timer(1000);
 
         public WhichPlotHanndler PowerPlotHandler { get; set; }
         public WhichPlotHanndler VoltagePlotHandler { get; set; }
