@@ -88,8 +88,8 @@ namespace GalviNix.viewmodel
             // Index / 125 converts sample index to seconds, assuming 125 samples per second; e.g.
             // index 250 plots at 2.0 s.
             ChartMapper = LiveCharts.Configurations.Mappers.Xy<double>()
-                                         .X((Double, index) => index / 125.0)
-                                         .Y((Double) => Double);
+                                         .X((value, index) => index / 125.0)
+                                         .Y(value => value);
 
             StartStopPump = new DelegateCommand(startStopPump);
             Connect = new DelegateCommand(connectToComPort);

@@ -550,7 +550,7 @@ namespace I2CEvalKit2.viewmodel
             // plotted, with none skipped.
             ChartMapper = Mappers.Xy<double>()
                 .X((value, index) => index/62.5)
-                .Y(Double => Double);
+                .Y(value => value);
             
             StartStopPump = new DelegateCommand(startStopPump);
             Connect = new DelegateCommand(connectToComPort);
