@@ -10,7 +10,7 @@ namespace I2CEvalKit2.model
         public DigitalPressureUtility.Units Unit
         {
             get => (DigitalPressureUtility.Units)Value;
-            set => Value = (short)((int)value);
+            set => Value = (short)value;
         }
         public BoardDigitalPressureUnits(short value, int index, string Name, bool ReadOnly) : base(value, index, Name, ReadOnly)
         {

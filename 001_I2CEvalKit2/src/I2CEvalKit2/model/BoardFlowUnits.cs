@@ -8,7 +8,7 @@ namespace I2CEvalKit2.model
         public FlowUnitUtility.Units Unit
         {
             get => (FlowUnitUtility.Units)Value;
-            set => Value = (short)((int)value);
+            set => Value = (short)value;
         }
         public BoardFlowUnits(short value, int index, string Name, bool ReadOnly) : base(value, index, Name, ReadOnly)
         {

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using MCP2221IO;
 using MCP2221IO.Usb;
 using Device = MCP2221IO.Device;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
@@ -51,8 +50,6 @@ namespace I2CEvalKit2.model
         /// board.
         /// </summary>
         public static void UpdateI2C() {
-            _ = Stopwatch.StartNew();
-
             I2C_Controllers = new List<Device>();
             I2C_Drivers = new List<I2C_DriverBoard>();
 

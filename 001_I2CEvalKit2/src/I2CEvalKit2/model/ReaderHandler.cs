@@ -86,7 +86,7 @@ namespace I2CEvalKit2.model
         /// </summary>
         public static void init() {
             if (!isInit) {
-                StopAll = new DelegateCommand(new Action<object>(stopall));
+                StopAll = new DelegateCommand(stopall);
                 isInit = true;
                 // This is a background thread, so it does not keep the process alive. It runs each
                 // open I2C handler's step in turn. The lock on each Connection keeps
@@ -119,9 +119,6 @@ namespace I2CEvalKit2.model
                         }
                         COM_Ports = ports;
                     }
-
-                    return; 
-                
                 };
                 timer.Start();
             }
