@@ -95,11 +95,11 @@ namespace I2CEvalKit2.model
         }
         // Infers the unit from the unit whose expected gain lies nearest the read gain; gain 2149
         // on a 1612 board is nearest 1612 * 1.33322, so mBar.
-        var x = scalingFactor.OrderBy(sf =>
+        var closestUnit = scalingFactor.OrderBy(sf =>
         {
           return Math.Abs(gain.Value - sf.Value * nomGain);
         }).First();
-        pressureUnit = x.Key;
+        pressureUnit = closestUnit.Key;
         canSetUnit = true;
       }
     }

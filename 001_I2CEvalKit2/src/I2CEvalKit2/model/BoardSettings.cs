@@ -221,17 +221,17 @@ public class BoardSettings
   /// </summary>
   public void RestoreDefaults()
   {
-    foreach (BoardSetting i in AllSettings)
+    foreach (BoardSetting setting in AllSettings)
     {
-      if (i is BoardIntSetting)
+      if (setting is BoardIntSetting)
       {
-        var x = (BoardIntSetting)i;
-        x.Value = x.DefaultValue;
+        var intSetting = (BoardIntSetting)setting;
+        intSetting.Value = intSetting.DefaultValue;
       }
-      else if(i is BoardFloatSetting)
+      else if(setting is BoardFloatSetting)
       {
-        var x = (BoardFloatSetting)i;
-        x.Value = x.DefaultValue;
+        var floatSetting = (BoardFloatSetting)setting;
+        floatSetting.Value = floatSetting.DefaultValue;
       }
       // Paces the changes so the settings are not all marked unsent at once.
       Thread.Sleep(10);
