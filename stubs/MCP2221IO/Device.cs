@@ -54,7 +54,7 @@ namespace MCP2221IO
         public void Open()
         {
             hid.Open();
-            // A transfer left over from an earlier session would refuse the first command.
+            // A transfer left over from an earlier use of the bridge would refuse the first command.
             Cancel();
         }
 
